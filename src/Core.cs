@@ -331,7 +331,7 @@ namespace SubStructureFog
         private void OnDestroy()
         {
             // Removes only the patches made under this plugin's Harmony id.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
         }
     }
 }

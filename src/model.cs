@@ -284,7 +284,7 @@ namespace SubStructureFog
             float p = 0.5f;
             try
             {
-                if (cat == FogCategory.Inventory)
+                if (cat == FogCategory.Bag)
                 {
                     var inv = Inventory.instance;
                     // Fill is carried weight over unencumbered capacity, with the divisor floored
