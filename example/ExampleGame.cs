@@ -137,6 +137,10 @@ public static class ExampleGame
         binding.perksToGrant.Add(perk);
         var list = ScriptableObject.CreateInstance<TrinketList>();
         list.bindings.Add(binding);
+        var second = ScriptableObject.CreateInstance<Trinket>();
+        second.name = "Binding_NoPouches";
+        second.icon = Sprite.Create(new Texture2D(32, 32), new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f), 100f);
+        list.bindings.Add(second);
         Mode = ScriptableObject.CreateInstance<M_Gamemode>();
         Mode.name = "GM_Standard"; Mode.gamemodeName = "Standard"; Mode.availableTrinkets = list;
         db.gamemodeAssets.Add(Mode);
