@@ -31,6 +31,10 @@ namespace SubStructureFog
             /// returns to 1.
             /// </summary>
             public Dictionary<UnityEngine.Renderer, UnityEngine.Material[]> Original = new Dictionary<UnityEngine.Renderer, UnityEngine.Material[]>();
+            /// <summary>
+            /// The property block each blurred renderer had of its own before the blur, put back by Clear.
+            /// </summary>
+            public Dictionary<UnityEngine.Renderer, UnityEngine.MaterialPropertyBlock> Blocks = new Dictionary<UnityEngine.Renderer, UnityEngine.MaterialPropertyBlock>();
             public List<UnityEngine.Renderer> Hidden = new List<UnityEngine.Renderer>();
             public UnityEngine.GameObject Blob;
             public float Alpha = 1f;
@@ -102,6 +106,7 @@ namespace SubStructureFog
             // Renderers on the Scanner layer are neither blurred nor hidden later.
             int scannerLayer = UnityEngine.LayerMask.NameToLayer("Scanner");
             List<UnityEngine.Renderer> list = new List<UnityEngine.Renderer>();
+            Dictionary<UnityEngine.Renderer, UnityEngine.MaterialPropertyBlock> blocks = new Dictionary<UnityEngine.Renderer, UnityEngine.MaterialPropertyBlock>();
             if (mpb == null) mpb = new UnityEngine.MaterialPropertyBlock();
             foreach (UnityEngine.Renderer r in drop.GetComponentsInChildren<UnityEngine.Renderer>(true))
             {
@@ -124,6 +129,7 @@ namespace SubStructureFog
                 // The block is read again so that other properties already on the renderer
                 // survive; the blurred texture goes into the found property and also into
                 // _MainTex.
+                if (r.HasPropertyBlock()) { blocks[r] = new UnityEngine.MaterialPropertyBlock(); r.GetPropertyBlock(blocks[r]); }
                 r.GetPropertyBlock(mpb);
                 mpb.SetTexture(prop, small);
                 if (prop != "_MainTex") mpb.SetTexture("_MainTex", small);
@@ -132,7 +138,7 @@ namespace SubStructureFog
             }
             // An item with no blurrable renderer gets no State, so the next tick tries it again.
             if (list.Count == 0) return;
-            State st = new State { Blurred = list };
+            State st = new State { Blurred = list, Blocks = blocks };
             if (FogConfig.BagBlurSilhouette.Value) MakeBlob(it, drop, list, st, scannerLayer);
             blurred[it] = st;
         }
@@ -287,10 +293,10 @@ namespace SubStructureFog
         {
             // A null or unknown item is simply dropped from the map.
             if (it == null || !blurred.TryGetValue(it, out State st)) { blurred.Remove(it); return; }
-            // Materials are restored first, then property blocks are cleared, hidden renderers are
-            // re-enabled and the blob is destroyed.
+            // Materials are restored first, then property blocks go back to the renderer's own or are
+            // cleared, hidden renderers are re-enabled and the blob is destroyed.
             foreach (KeyValuePair<UnityEngine.Renderer, UnityEngine.Material[]> kv in st.Original) if (kv.Key != null) kv.Key.sharedMaterials = kv.Value;
-            foreach (UnityEngine.Renderer r in st.Blurred) if (r != null) r.SetPropertyBlock(null);
+            foreach (UnityEngine.Renderer r in st.Blurred) if (r != null) r.SetPropertyBlock(st.Blocks.TryGetValue(r, out UnityEngine.MaterialPropertyBlock own) ? own : null);
             foreach (UnityEngine.Renderer r in st.Hidden) if (r != null) r.enabled = true;
             if (st.Blob != null) UnityEngine.Object.Destroy(st.Blob);
             blurred.Remove(it);

@@ -106,6 +106,8 @@ namespace SubStructureFog
         private static void Apply(M_Subregion sub, List<M_Level.LevelAssetHolder> mids,
                                   List<M_Level.LevelAssetHolder> full)
         {
+            // A new world seed drops the previous run's levels before any regression reads them.
+            if ((WorldLoader.instance != null ? WorldLoader.instance.seed : 0) != historySeed) history.Clear();
             if (!FogConfig.LevelRepeatEnabled.Value) return;
             if (!FogBinding.OnForThisRun()) return;
             if (sub == null || mids == null || full == null || mids.Count < 2) return;

@@ -61,11 +61,12 @@ namespace SubStructureFog {
             try {
                 var d = __instance as Denizen;
                 // Returning true lets the game's own Damage run; only player hits on denizens are
-                // considered.
-                if (d == null || info == null || !(info.sourceEntity is ENT_Player)) return true;
+                // considered, but a foe already melting absorbs every hit.
+                if (d == null || info == null) return true;
                 // Checked before the config and state tests so a fade already started keeps
                 // absorbing hits even if the option is turned off meanwhile.
                 if (dissolving.Contains(d)) return false;   // already melting
+                if (!(info.sourceEntity is ENT_Player)) return true;
                 if (!FogConfig.PhantomEnabled.Value || !FogState.Active || FogState.Medicated) return true;
                 if (!Eligible(d)) return true;
                 // The foe is marked before the chance roll, so a foe that rolls real stays real

@@ -712,28 +712,27 @@ namespace SubStructureFog
                 current = Mathf.MoveTowards(current, target, rate * dt);
             }
             // Below this level the game's own fog and gamma are left untouched.
-            if (current <= 0.001f) return;  // leave the game's own values alone
+            if (current <= 0.001f && !ReferenceEquals(fx, lastModified)) return;  // leave the game's own values alone
 
-            // Applied once per FXData instance; a scene load brings a new one.
-            if (ReferenceEquals(fx, lastModified)) return;
-            // Each FXData instance is changed only once, so the multiply and subtract below don't
-            // compound frame after frame; later changes of the fade reach the view only through a
-            // new instance.
-            lastModified = fx;
+            // Each FXData instance's own values are kept when it is first seen (a scene load brings a
+            // new one), and the fade is applied to them every frame, so the multiply and subtract
+            // below don't compound frame after frame and a fade back to 0 restores them.
+            if (!ReferenceEquals(fx, lastModified)) { lastModified = fx; baseFog = fx.fogMultiplier; baseGamma = fx.gamma; }
 
             // With a density maximum of 3 and a fade of 0.5, the fog multiplier is scaled by 2.
             if (FogConfig.VisualFogEnabled.Value)
-                fx.fogMultiplier *= Mathf.Lerp(1f, FogConfig.VisualFogDensityMax.Value, current);
+                fx.fogMultiplier = baseFog * Mathf.Lerp(1f, FogConfig.VisualFogDensityMax.Value, current);
 
             // Subtract rather than scale so this stays relative to whatever
             // gamma the scene set up for itself.
             if (FogConfig.ScreenEnabled.Value)
-                fx.gamma -= FogConfig.ScreenDarkenMax.Value * current;
+                fx.gamma = baseGamma - FogConfig.ScreenDarkenMax.Value * current;
         }
 
         /// <summary>
-        /// The last FXData instance already changed; compared by reference with the current one.
+        /// The FXData instance whose own values baseFog and baseGamma hold; compared by reference with the current one.
         /// </summary>
         private static FXManager.FXData lastModified;
+        private static float baseFog, baseGamma;
     }
 }

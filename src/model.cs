@@ -235,19 +235,19 @@ namespace SubStructureFog
             catch (Exception e) { Plugin.Log.LogError($"{c.Mechanic.Id}.CanExecuteNow: {e}"); return false; }
         }
 
-        private static void TryRun(Candidate c, bool allowDefer)
+        private static bool TryRun(Candidate c, bool allowDefer)
         {
             if (!SafeCan(c))
             {
                 // Only freshly chosen candidates are queued, with an expiry DeferredTtlSeconds
-                // from now.
-                if (allowDefer) Deferred.Add((c, FogState.RunTime + FogConfig.DeferredTtlSeconds.Value));
-                return;
+                // from now, and one entity waits at most once per mechanic.
+                if (allowDefer && !Deferred.Any(d => d.c.Mechanic == c.Mechanic && d.c.Key == c.Key)) Deferred.Add((c, FogState.RunTime + FogConfig.DeferredTtlSeconds.Value));
+                return false;
             }
             string label;
             try { label = c.Mechanic.Execute(c); }
-            catch (Exception e) { Plugin.Log.LogError($"{c.Mechanic.Id}.Execute: {e}"); return; }
-            if (label == null) return; // the mechanic declined at the last instant
+            catch (Exception e) { Plugin.Log.LogError($"{c.Mechanic.Id}.Execute: {e}"); return false; }
+            if (label == null) return false; // the mechanic declined at the last instant
 
             // Bookkeeping happens only after a non-null label, so a declined or failed execution
             // uses neither gap nor budget.
@@ -257,6 +257,7 @@ namespace SubStructureFog
             // Restarting the clock puts this entity back at the spike end of the TimeDecay curve.
             EntityClock.Touch(c.Key);
             MutationLog.Add(c.Mechanic.Id, label);
+            return true;
         }
 
         // Run one candidate of a mechanic right now. The guards stay ON — "Force"
@@ -271,15 +272,14 @@ namespace SubStructureFog
             var c = list[FogState.Rng.Range(0, list.Count)];
             c.Mechanic = m;
             if (!SafeCan(c)) return "blocked by guard";
-            TryRun(c, allowDefer: false);
-            return "ok: " + c.Label;
+            return TryRun(c, allowDefer: false) ? "ok: " + c.Label : "declined or failed";
         }
 
         // ---- category load ----
 
         public static float Load(FogCategory cat)
         {
-            // The neutral fill of 0.5 gives a load of 1 for every category except Inventory, and
+            // The neutral fill of 0.5 gives a load of 1 for every category except Bag, and
             // also when the inventory lookup fails.
             float p = 0.5f;
             try

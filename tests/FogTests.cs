@@ -87,6 +87,22 @@ public class FogTests
     }
 
     [Fact]
+    public void DirectorQueuesOneEntityOnceWhileItsGuardBlocks()
+    {
+        HostFixture.NewRun();
+        OnlyEcho();
+        FogConfig.TickSeconds.Value = 1f;
+        FogConfig.EventsPerMinute.Value = 600f;
+        FogConfig.DeferredTtlSeconds.Value = 10f;
+        ExampleGame.Player.AddPerk(NewPerk());      // guard closed for 3 s
+        HostFixture.Stage(1);
+        HostFixture.Run(2.5f);                      // chosen on three ticks
+        Assert.Single(Director.Deferred);
+        HostFixture.Run(4f);
+        Assert.Equal(1, Logs("echo"));
+    }
+
+    [Fact]
     public void DirectorDefersRunsThenHonoursGapAndBudget()
     {
         HostFixture.NewRun();

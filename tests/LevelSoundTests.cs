@@ -124,6 +124,13 @@ public class LevelSoundTests
         Assert.InRange(fx.gamma, 1f - FogConfig.ScreenDarkenMax.Value, 0.999f);
         Assert.InRange(fx.fogMultiplier, 1.001f, FogConfig.VisualFogDensityMax.Value);
         Assert.True(FogVisuals.Current > 0f);
+        float fog = fx.fogMultiplier;
+        HostFixture.Run(2f);                        // the same instance deepens as the fade grows
+        Assert.True(fx.fogMultiplier > fog);
+        HostFixture.Stage(0);
+        HostFixture.Run(30f);                       // and clears back to its own values
+        Assert.Equal(1f, fx.fogMultiplier, 3);
+        Assert.Equal(1f, fx.gamma, 3);
     }
 
     [Fact]
