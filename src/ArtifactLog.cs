@@ -23,7 +23,7 @@ namespace SubStructureFog
                 // A missing WorldLoader reports seed 0, and a missing level is reported as "?"
                 // with seed 0.
                 int worldSeed = WorldLoader.instance != null ? WorldLoader.instance.seed : 0;
-                string[] items = ((UnityEngine.Component)__instance).GetComponentsInChildren<Item_Object>().Select(delegate(Item_Object i) { return i.itemData != null ? i.itemData.prefabName : i.name; }).ToArray();
+                string[] items = __instance.GetComponentsInChildren<Item_Object>().Select(delegate(Item_Object i) { return i.itemData != null ? i.itemData.prefabName : i.name; }).ToArray();
                 // Null pool entries and entries without an artifact are skipped; under "0.##" a
                 // chance of 0.5 prints as "0.5" and 0.333 as "0.33".
                 string[] pool = (__instance.artifacts ?? new System.Collections.Generic.List<ENV_ArtifactDevice.Artifact>()).Where(delegate(ENV_ArtifactDevice.Artifact a) { return a != null && a.artifact != null; }).Select(delegate(ENV_ArtifactDevice.Artifact a) { return a.artifact.name + ":" + a.table.GetEffectiveSpawnChance().ToString("0.##"); }).ToArray();

@@ -29,7 +29,7 @@ namespace SubStructureFog
         [HarmonyPostfix, HarmonyPatch(typeof(Inventory), nameof(Inventory.HideInventory))]
         private static void BagClosed()
         {
-            if (!SubStructureFog.FogSilence.Active) AttentionGuard.LastBagClosed = FogState.RunTime;
+            if (!FogSilence.Active) AttentionGuard.LastBagClosed = FogState.RunTime;
         }
 
         // ---- player sounds: silenced during the fog's own moves, echoed otherwise
@@ -92,7 +92,7 @@ namespace SubStructureFog
         private static void ItemToHand(Item i)
         {
             if (i == null) return;
-            if (SubStructureFog.FogSilence.Active) return;   // the fog's own moves are not a use
+            if (FogSilence.Active) return;   // the fog's own moves are not a use
             EntityClock.Touch(ItemKey(i));
             BagBlur.Clear(i);   // using it clears the blur too
         }

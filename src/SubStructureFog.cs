@@ -355,7 +355,7 @@ namespace SubStructureFog
             // unchanged.
             if (!Active) return;
             // A dose is a full reset.
-            MutationLog.Add("pills", string.Format("Pills taken at stage {0} ({1:0.0} min) -> stage 0", (int)Stage, UnmedicatedSeconds / 60f));
+            MutationLog.Add("pills", string.Format("Pills taken at stage {0} ({1:0.0} min) -> stage 0", Stage, UnmedicatedSeconds / 60f));
             // The stage is read for the log line before this reset, so the log records the stage
             // the dose cleared.
             UnmedicatedSeconds = 0f;

@@ -321,7 +321,7 @@ namespace SubStructureFog
         /// </summary>
         public int MinStage => 0;
 
-        public System.Collections.Generic.IEnumerable<Candidate> GetCandidates()
+        public IEnumerable<Candidate> GetCandidates()
         {
             var p = ENT_Player.GetPlayer();
             if (p == null || p.perks == null) yield break;
