@@ -254,11 +254,11 @@ namespace SubStructureFog
             for (int ring = 0; ring <= 10; ring++)
             {
                 float v = ring / 10f;
-                float theta = v * 3.1415927f;
+                float theta = v * UnityEngine.Mathf.PI;
                 for (int seg = 0; seg <= 14; seg++)
                 {
                     float u = seg / 14f;
-                    float phi = u * 3.1415927f * 2f;
+                    float phi = u * UnityEngine.Mathf.PI * 2f;
                     UnityEngine.Vector3 dir = new UnityEngine.Vector3(UnityEngine.Mathf.Sin(theta) * UnityEngine.Mathf.Cos(phi), UnityEngine.Mathf.Cos(theta), UnityEngine.Mathf.Sin(theta) * UnityEngine.Mathf.Sin(phi));
                     float radius = 0.5f;
                     // Each bump adds up to 0.06 where the direction faces it, so the radius runs

@@ -26,7 +26,7 @@ namespace SubStructureFog
                 foreach (Trinket b in vanillaBindings)
                 {
                     // Skips the entry named Binding_Fog as well as any entry without an icon.
-                    if (b == null || b.icon == null || b.name == "Binding_Fog") continue;
+                    if (b == null || b.icon == null || b.name == FogBinding.TrinketName) continue;
                     int w, h;
                     UnityEngine.Color[] px = Read(b.icon, out w, out h);
                     if (px == null) continue;
@@ -52,7 +52,7 @@ namespace SubStructureFog
                 }
                 // Stretch the tile over the icon and lay the icon on top of it.
                 UnityEngine.Texture2D baseTex = icon.texture;
-                int iw = ((UnityEngine.Texture)baseTex).width, ih = ((UnityEngine.Texture)baseTex).height;
+                int iw = baseTex.width, ih = baseTex.height;
                 UnityEngine.Color[] src = baseTex.GetPixels();
                 UnityEngine.Color[] res = new UnityEngine.Color[iw * ih];
                 for (int y = 0; y < ih; y++)
@@ -74,15 +74,15 @@ namespace SubStructureFog
                         res[y * iw + x] = o;
                     }
                 UnityEngine.Texture2D tex = new UnityEngine.Texture2D(iw, ih, UnityEngine.TextureFormat.RGBA32, false);
-                ((UnityEngine.Texture)tex).filterMode = UnityEngine.FilterMode.Point; ((UnityEngine.Texture)tex).wrapMode = UnityEngine.TextureWrapMode.Clamp;
+                tex.filterMode = UnityEngine.FilterMode.Point; tex.wrapMode = UnityEngine.TextureWrapMode.Clamp;
                 tex.SetPixels(res);
                 tex.Apply();
-                ((UnityEngine.Object)tex).hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
+                tex.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
                 Save(res, iw, ih, "fog_binding_menu.png");
                 // The new sprite keeps the icon's pixels-per-unit and uses a centred pivot, so it
                 // displays at the same size.
                 UnityEngine.Sprite spr = UnityEngine.Sprite.Create(tex, new UnityEngine.Rect(0, 0, iw, ih), new UnityEngine.Vector2(0.5f, 0.5f), icon.pixelsPerUnit);
-                ((UnityEngine.Object)spr).name = "Fog_binding_tiled"; ((UnityEngine.Object)spr).hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
+                spr.name = "Fog_binding_tiled"; spr.hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset;
                 Plugin.Log.LogInfo($"BindingTile: tile {tw}x{th} from {samples.Count} vanilla bindings.");
                 return spr;
             }
@@ -103,7 +103,7 @@ namespace SubStructureFog
             UnityEngine.Texture2D t = s.texture;
             // The whole texture is blitted to a temporary target so that ReadPixels can copy from
             // it even when the source isn't CPU-readable; only the sprite's rect is copied.
-            UnityEngine.RenderTexture rt = UnityEngine.RenderTexture.GetTemporary(((UnityEngine.Texture)t).width, ((UnityEngine.Texture)t).height, 0, UnityEngine.RenderTextureFormat.ARGB32, UnityEngine.RenderTextureReadWrite.sRGB);
+            UnityEngine.RenderTexture rt = UnityEngine.RenderTexture.GetTemporary(t.width, t.height, 0, UnityEngine.RenderTextureFormat.ARGB32, UnityEngine.RenderTextureReadWrite.sRGB);
             // The active render target is restored and the temporary texture released in finally,
             // even when reading throws.
             UnityEngine.RenderTexture prev = UnityEngine.RenderTexture.active;

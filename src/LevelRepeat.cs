@@ -152,10 +152,10 @@ namespace SubStructureFog
             }
 
             // Only a plain repeat can be doubled; a regression inserts a single copy.
-            var double1 = kind == "repeat" && FogState.Rng.Chance(FogConfig.LevelRepeatDoubleChance.Value) ? 2 : 1;
+            var copies = kind == "repeat" && FogState.Rng.Chance(FogConfig.LevelRepeatDoubleChance.Value) ? 2 : 1;
 
             var fullIdx = full.IndexOf(anchor);
-            for (var d = 0; d < double1; d++)
+            for (var d = 0; d < copies; d++)
             {
                 // Inserting at the same index twice puts both copies right after the anchor. With
                 // mids [A,B,C] and B chosen and doubled, the result is [A,B,B,B,C]; a regression P
@@ -165,7 +165,7 @@ namespace SubStructureFog
                 if (fullIdx >= 0) full.Insert(fullIdx + 1, pick);
             }
             MutationLog.Add("level-repeat",
-                pick.id + ": " + kind + (double1 > 1 ? " x2" : "")
+                pick.id + ": " + kind + (copies > 1 ? " x2" : "")
                 + " in " + sub.subregionName + " (stage " + FogState.Stage + ")");
         }
     }

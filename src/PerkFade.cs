@@ -45,7 +45,7 @@ namespace SubStructureFog
 
             var plain = Strip(__instance.title);
             var replacement = stage == 2 ? Texts.Title(__instance.id, 2, plain)
-                : stage == 1 ? Clip(plain) : FogTexts.Get("perk.stage3." + "title");
+                : stage == 1 ? Clip(plain) : FogTexts.Get("perk.stage3.title");
 
             var s = __result ?? "";
             // If the stripped title appears in the result, only that span is replaced so the
@@ -63,7 +63,7 @@ namespace SubStructureFog
             // own text.
             __result = stage == 2
                 ? Texts.Description(__instance.id, 2)    // per-perk text first, the generic text after
-                : stage == 1 ? NoNumbers(__result) : FogTexts.Get("perk.stage3." + "description");
+                : stage == 1 ? NoNumbers(__result) : FogTexts.Get("perk.stage3.description");
         }
 
         private static string Strip(string s)

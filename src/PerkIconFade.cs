@@ -75,7 +75,7 @@ namespace SubStructureFog {
                 UI_Perk_Icon icon = kv.Value;
                 if (perk == null || icon == null || perk.icon == null) continue;
 
-                if (perk.id == "Perk_Binding_Fog") {
+                if (perk.id == FogBinding.PerkId) {
                     // Our own perk: a different picture per tier, never blurred.
                     Sprite want = FogPerkDisplay.CurrentIcon() ?? perk.icon;
                     // Set is called only when the wanted picture differs from the one recorded, so
@@ -92,19 +92,19 @@ namespace SubStructureFog {
                 // to its original on the next tick.
                 int stage = FogConfig.PerkIconFadeEnabled.Value ? PerkFade.StageFor(perk) : 0;
                 // Stage 0 or 1 gives Original, 2 gives Blurred, 3 or higher gives Noise.
-                Look want2 = stage >= 3 ? Look.Noise : stage == 2 ? Look.Blurred : Look.Original;
-                applied.TryGetValue(icon, out Look have2);
-                if (have2 == want2) continue;
+                Look wantLook = stage >= 3 ? Look.Noise : stage == 2 ? Look.Blurred : Look.Original;
+                applied.TryGetValue(icon, out Look haveLook);
+                if (haveLook == wantLook) continue;
 
-                Sprite sprite = want2 == Look.Original ? perk.icon : Make(perk.icon, want2);
+                Sprite sprite = wantLook == Look.Original ? perk.icon : Make(perk.icon, wantLook);
                 // Make returns null when the pixels cannot be read; the icon is then left alone
                 // and unrecorded, so the next tick tries again.
                 if (sprite == null) continue;
                 Set(icon, sprite);
 
                 // Restored icons leave the map so Changed counts only degraded ones.
-                if (want2 == Look.Original) applied.Remove(icon);
-                else applied[icon] = want2;
+                if (wantLook == Look.Original) applied.Remove(icon);
+                else applied[icon] = wantLook;
             }
 
             // Destroyed icons compare equal to null under Unity's equality; they are gathered

@@ -1,4 +1,4 @@
-// Issue 8: fog clock, director, action echoes, misplace and the debug echo, each through the plug-in's frames.
+// Fog clock, director, action echoes, misplace and the debug echo, each through the plug-in's frames.
 using System.Linq;
 using SubStructureFog;
 using UnityEngine;
