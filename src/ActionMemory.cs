@@ -7,7 +7,6 @@
  * The mod's own changes run inside FogSilence scopes, which the Record methods skip, except
  * RecordPlaced, which marks such holds as Ours instead.
  */
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;

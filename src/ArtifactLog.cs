@@ -6,7 +6,6 @@
  */
 using System;
 using System.Linq;
-using BepInEx.Logging;
 using HarmonyLib;
 
 namespace SubStructureFog

@@ -5,8 +5,6 @@
  * since that event. The world-point checks use the main camera's viewport and a physics linecast
  * to decide whether a point is visible or may change unnoticed.
  */
-using BepInEx.Logging;
-using HarmonyLib;
 
 namespace SubStructureFog
 {

@@ -10,8 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
-using HarmonyLib;
 
 namespace SubStructureFog
 {

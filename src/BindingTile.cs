@@ -9,8 +9,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
-using HarmonyLib;
 
 namespace SubStructureFog
 {

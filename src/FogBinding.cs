@@ -7,10 +7,7 @@
  * from the current state, the config and the current gamemode's saved trinket selection whether
  * the mode may start.
  */
-using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using UnityEngine;
 
 namespace SubStructureFog

@@ -3,7 +3,6 @@
  * result matches its size, pivot and pixels-per-unit. Any failure returns null.
  */
 using System;
-using System.IO;
 using UnityEngine;
 
 namespace SubStructureFog

@@ -9,13 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace SubStructureFog
 {

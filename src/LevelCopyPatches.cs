@@ -5,7 +5,6 @@
  * true. They compare each level's name, without "(Clone)", with the level before it. OnEnter also
  * logs levels named through ExpectRegression when they are entered in another subregion.
  */
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;

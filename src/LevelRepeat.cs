@@ -5,9 +5,10 @@
  * history is static and shared across calls. It is cleared when the world seed changes and is
  * capped at the newest 200 entries. Each insertion is written to MutationLog.
  */
-using System; using System.Collections; using System.Collections.Generic; using System.Linq;
-using BepInEx.Logging; using HarmonyLib;
-using UnityEngine; using UnityEngine.Audio; using UnityEngine.EventSystems; using UnityEngine.Rendering; using UnityEngine.Sprites; using UnityEngine.UI; using TMPro;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
 
 namespace SubStructureFog
 {

@@ -5,8 +5,9 @@
  * re-checks the move, performs it inside a FogSilence scope, and returns a short description, or
  * null when it did nothing.
  */
-using System; using System.Collections.Generic; using System.Linq; using BepInEx.Logging; using HarmonyLib;
-using UnityEngine; using UnityEngine.Audio; using UnityEngine.EventSystems; using UnityEngine.Rendering; using UnityEngine.Sprites; using UnityEngine.UI; using TMPro;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
 
 namespace SubStructureFog
 {

@@ -2,8 +2,7 @@
  * Keeps a per-run list of mechanic changes in the order they were added, stamps each with
  * FogState.RunTime, and echoes each to the plugin log; ResetRun empties the list.
  */
-using System; using System.Collections.Generic; using System.Linq; using BepInEx.Logging; using HarmonyLib;
-using UnityEngine; using UnityEngine.Audio; using UnityEngine.EventSystems; using UnityEngine.Rendering; using UnityEngine.Sprites; using UnityEngine.UI; using TMPro;
+using System.Collections.Generic;
 
 namespace SubStructureFog
 {

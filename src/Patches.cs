@@ -7,9 +7,9 @@
  * reach the game method. ItemKey builds the shared item key that Patches and the bag mechanics use
  * for EntityClock.
  */
-using System; using System.Collections; using System.Collections.Generic; using System.Linq;
-using BepInEx.Logging; using HarmonyLib;
-using UnityEngine; using UnityEngine.Audio; using UnityEngine.EventSystems; using UnityEngine.Rendering; using UnityEngine.Sprites; using UnityEngine.UI; using TMPro;
+using System;
+using HarmonyLib;
+using UnityEngine;
 
 namespace SubStructureFog
 {

@@ -5,9 +5,7 @@
  * stays at 0. Titles are compared and cut with rich-text tags stripped, and stage-2 texts come
  * from FogTexts per perk, with a generic fallback.
  */
-using System; using System.Collections; using System.Collections.Generic; using System.Linq;
-using BepInEx.Logging; using HarmonyLib;
-using UnityEngine; using UnityEngine.Audio; using UnityEngine.EventSystems; using UnityEngine.Rendering; using UnityEngine.Sprites; using UnityEngine.UI; using TMPro;
+using HarmonyLib;
 
 namespace SubStructureFog
 {

@@ -5,10 +5,8 @@
  * flag stops the echo's own PlaySound from being treated as a new sound, and lastEcho starts the
  * cooldown when an echo plays.
  */
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 
 namespace SubStructureFog

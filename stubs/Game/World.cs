@@ -4,7 +4,6 @@
 // an artifact device spawns from its pool by chance, and the effects manager renders its fog data.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 public class M_Region : ScriptableObject

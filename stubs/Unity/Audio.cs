@@ -43,8 +43,6 @@ namespace UnityEngine
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
     }
-
-    namespace Audio { public class AudioMixerGroup : Object { } }
 }
 
 namespace UnityEngine.Networking
