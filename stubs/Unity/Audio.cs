@@ -92,7 +92,7 @@ namespace UnityEngine.Networking
             int n;
             if (type == AudioType.WAV)
             {
-                using (var r = new NAudio.Wave.AudioFileReaderLite(path)) { channels = r.Channels; rate = r.Rate; while ((n = r.Read(buf)) > 0) for (int i = 0; i < n; i++) samples.Add(buf[i]); }
+                using (var r = new NAudio.Wave.WaveFileReader(path)) { var p = NAudio.Wave.WaveExtensionMethods.ToSampleProvider(r); channels = r.WaveFormat.Channels; rate = r.WaveFormat.SampleRate; while ((n = p.Read(buf, 0, buf.Length)) > 0) for (int i = 0; i < n; i++) samples.Add(buf[i]); }
             }
             else if (type == AudioType.OGGVORBIS)
             {
@@ -116,20 +116,5 @@ namespace UnityEngine.Networking
     {
         public static UnityWebRequest GetAudioClip(string uri, AudioType type) =>
             new UnityWebRequest(uri) { downloadHandler = new DownloadHandlerAudioClip(uri, type) };
-    }
-}
-
-namespace NAudio.Wave
-{
-    // Reads a .wav file as interleaved float samples through NAudio's own reader.
-    internal sealed class AudioFileReaderLite : IDisposable
-    {
-        private readonly WaveFileReader reader;
-        private readonly ISampleProvider provider;
-        public AudioFileReaderLite(string path) { reader = new WaveFileReader(path); provider = reader.ToSampleProvider(); }
-        public int Channels => reader.WaveFormat.Channels;
-        public int Rate => reader.WaveFormat.SampleRate;
-        public int Read(float[] buf) => provider.Read(buf, 0, buf.Length);
-        public void Dispose() => reader.Dispose();
     }
 }
