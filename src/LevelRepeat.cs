@@ -67,10 +67,6 @@ namespace SubStructureFog
         // Every level generated so far, with its subregion and region.
         private static void Remember(M_Subregion sub, List<M_Level.LevelAssetHolder> mids)
         {
-            var seed = WorldLoader.instance != null ? WorldLoader.instance.seed : 0;
-            // With no WorldLoader the seed reads as 0, so every call made without a loader shares
-            // one history.
-            if (seed != historySeed) { history.Clear(); historySeed = seed; }    // a new run
             if (sub == null || mids == null) return;
             if (Blacklisted(sub.name)) return;
 
@@ -108,7 +104,10 @@ namespace SubStructureFog
                                   List<M_Level.LevelAssetHolder> full)
         {
             // A new world seed drops the previous run's levels before any regression reads them.
-            if ((WorldLoader.instance != null ? WorldLoader.instance.seed : 0) != historySeed) history.Clear();
+            var seed = WorldLoader.instance != null ? WorldLoader.instance.seed : 0;
+            // With no WorldLoader the seed reads as 0, so every call made without a loader shares
+            // one history.
+            if (seed != historySeed) { history.Clear(); historySeed = seed; }    // a new run
             if (!FogConfig.LevelRepeatEnabled.Value) return;
             if (!FogBinding.OnForThisRun()) return;
             if (sub == null || mids == null || full == null || mids.Count < 2) return;
